@@ -17,3 +17,5 @@ public sealed record DailyMarketBriefDto(
     DateTime VisibleFrom,
     DateTime? ExpiresAt,
     IReadOnlyList<DailyMarketLevelDto> Levels);
+
+public sealed record DailyMarketLevelDto(string Label, double Price);

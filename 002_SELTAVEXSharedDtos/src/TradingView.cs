@@ -36,3 +36,5 @@ public sealed record TradingViewMeResponse(
     TradingViewTierSummaryDto Tier,
     IReadOnlyList<TradingViewScriptAccessDto> DesiredScripts,
     IReadOnlyList<TradingViewGrantStatusDto> Grants);
+
+public sealed record TradingViewUsernameUpdateRequest(string Username);

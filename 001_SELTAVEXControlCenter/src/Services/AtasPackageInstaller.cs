@@ -76,6 +76,10 @@ public sealed class AtasPackageInstaller : IAtasPackageInstaller, IPackageInstal
                 return Install(zipPath, expectedProductId);
         });
 
+    /// <summary>The library installer's form: ATAS packages carry no platform-only artifacts and need no consent step.</summary>
+    Task<InstallResult> IPackageInstaller.InstallAsync(string zipPath, string? expectedProductId, bool consentAlreadyGranted, bool applyPlatformOnlyArtifacts)
+        => InstallAsync(zipPath, expectedProductId);
+
     /// <summary>
     /// Never throws for install problems: every exception is caught, the completed steps are
     /// undone, and a failed InstallResult carries the message.

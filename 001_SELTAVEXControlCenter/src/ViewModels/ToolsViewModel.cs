@@ -225,26 +225,26 @@ public partial class ToolsViewModel : ObservableObject
                     p.Type,
                     p.Channel,
                     free.Contains(p.Id),
-                    InstalledVersion: installed?.Version,
-                    LatestVersion: p.LatestVersion ?? "-",
-                    LicenseStatus: p.LicenseStatus,
-                    HasAccess: p.AccessAllowed,
-                    SubscribeUrl: p.SubscribeUrl,
-                    NoAccessButtonText: p.NoAccessButtonText,
-                    NoAccessMessage: p.NoAccessMessage,
-                    IsInviteOnly: p.IsInviteOnly,
-                    ComingSoon: p.ComingSoon,
+                    installedVersion: installed?.Version,
+                    latestVersion: p.LatestVersion ?? "-",
+                    licenseStatus: p.LicenseStatus,
+                    accessAllowed: p.AccessAllowed,
+                    subscribeUrl: p.SubscribeUrl,
+                    noAccessButtonText: p.NoAccessButtonText,
+                    noAccessMessage: p.NoAccessMessage,
+                    isInviteOnly: p.IsInviteOnly,
+                    comingSoon: p.ComingSoon,
                     // An MT5 product with a pinned version and an install/update action
                     // counts as having a package so its Install button activates.
-                    HasPackage: p.HasPackage || (IsMt5Library && p.LatestVersion is not null
+                    hasPackage: p.HasPackage || (IsMt5Library && p.LatestVersion is not null
                         && p.Action is "install" or "update"),
-                    Action: p.Action,
-                    BlockedReason: p.BlockedReason,
-                    BlockedMessage: p.BlockedMessage,
-                    VpsCtaText: cta?.Text,
-                    VpsCtaButtonText: cta?.ButtonText,
-                    VpsCtaUrl: cta?.Url,
-                    HasUserGuide: p.HasUserGuide));
+                    serverAction: p.Action,
+                    blockedReason: p.BlockedReason,
+                    blockedMessage: p.BlockedMessage,
+                    vpsCtaText: cta?.Text,
+                    vpsCtaButtonText: cta?.ButtonText,
+                    vpsCtaUrl: cta?.Url,
+                    hasUserGuide: p.HasUserGuide));
             }
             ApplyFilter();
             // A null outcome, meaning no refresher is configured, also clears the status, just as
@@ -426,8 +426,8 @@ public partial class ToolsViewModel : ObservableObject
         // download.
         var progressVm = new InstallProgressViewModel(
             productName: product.Name,
-            platform: PlatformName,
-            phase: "Installing");
+            platformName: PlatformName,
+            dialogTitle: "Installing");
         InstallProgressRequested?.Invoke(progressVm);
         // Shown as Verifying during the download, and switched to Installing or Updating once the
         // package is on disk.
@@ -449,12 +449,12 @@ public partial class ToolsViewModel : ObservableObject
 
             try
             {
-                await _api.DownloadPackageAsync(product.Id, tempPackage, type: product.Type);
+                await _api.DownloadPackageAsync(product.Id, tempPackage, packageType: product.Type);
             }
             catch (Exception ex)
             {
                 StatusMessage = $"Download failed: {ex.Message}";
-                progressVm.Complete(success: false, message: $"Download failed: {ex.Message}", restartRequired: false);
+                progressVm.Complete(success: false, status: $"Download failed: {ex.Message}", restartRequired: false);
                 // Returning here still runs the finally block below, but skips the reload at the
                 // end of the method.
                 return;
@@ -493,7 +493,7 @@ public partial class ToolsViewModel : ObservableObject
             StatusMessage = result.Message;
             progressVm.Complete(
                 success: result.Success,
-                message: result.Message,
+                status: result.Message,
                 restartRequired: result.RestartRequired);
         }
         finally

@@ -71,7 +71,7 @@ public static class AtasProductArtifacts
 
     public static AtasProductArtifact Get(string productId)=>TryGet(productId,out AtasProductArtifact artifact)?artifact:throw new ArgumentException("Unsupported ATAS product entitlement: "+productId,nameof(productId));
 
-    private static readonly Regex ProductIdExpression=new(@"\Aflb-[a-z0-9]+(?:-[a-z0-9]+)*\z");
+    private static readonly Regex ProductIdExpression=new(@"\A[a-z0-9]+(?:-[a-z0-9]+)*\z");
     private static readonly Regex AssemblyNameExpression=new(@"\A[A-Za-z_][A-Za-z0-9_]*(?:\.[A-Za-z_][A-Za-z0-9_]*)*\.ATAS\z");
     private static readonly Regex IndicatorTypeExpression=new(@"\A[A-Za-z_][A-Za-z0-9_]*(?:\.[A-Za-z_][A-Za-z0-9_]*)+\z");
     private static readonly Regex AssemblyIdentifierExpression=new(@"\A(?:CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])\z",RegexOptions.IgnoreCase);
