@@ -64,7 +64,12 @@ public partial class MainWindow : Window
             case "atas": _ = ShowAtasAsync(); break;
             case "tradingview": _ = ShowTradingViewAsync(); break;
             case "vps": var vps = new VpsViewModel(_browser); vps.BackRequested += back; Screen.Content = vps; break;
-            case "connections": var connections = new ConnectionsViewModel(_api, _browser); connections.BackRequested += back; Screen.Content = connections; break;
+            case "connections":
+                var connections = new ConnectionsViewModel(_api, _browser) { ConfirmationRequested = (title, message) => SeltavexMessageWindow.Show(this, title, message, SeltavexMessageKind.Warning, SeltavexMessageButtons.YesNo) == SeltavexMessageChoice.Primary };
+                connections.BackRequested += back;
+                _ = connections.RefreshDiscordCommand.ExecuteAsync(null);
+                Screen.Content = connections;
+                break;
             case "discord": var discord = new DiscordAccessViewModel(_api, _browser); discord.BackRequested += back; Screen.Content = discord; break;
             case "log": var log = new InstallLogViewModel(new LogReader()); log.BackRequested += back; Screen.Content = log; break;
             case "settings":
