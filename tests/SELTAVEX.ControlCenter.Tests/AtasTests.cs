@@ -90,12 +90,14 @@ public sealed class AtasTests : IDisposable
     {
         var detector = Detector();
         using var db = new LocalDb(Path.Combine(_temp, "launcher.db"));
-        var signed = new AtasPackageInstaller(detector, new ChecksumService(), new RsaManifestSignatureVerifier(_key.ExportSubjectPublicKeyInfoPem(), null), db, Path.Combine(_temp, "state"));
+        AtasPackageInstaller Installer(string? key, Version? launcher = null)
+            => new(detector, new ChecksumService(), new RsaManifestSignatureVerifier(key, null), db, Path.Combine(_temp, "state"), launcher);
+        var key = _key.ExportSubjectPublicKeyInfoPem();
         var cases = new[]
         {
-            (signed, Package("1.2.0", t => t.Replace("\"1.2.0\"", "\"9.9.9\"")), "signature"),
-            (new AtasPackageInstaller(detector, new ChecksumService(), new RsaManifestSignatureVerifier(null, null), db, Path.Combine(_temp, "state")), Package("1.2.0"), "signature"),
-            (new AtasPackageInstaller(detector, new ChecksumService(), new RsaManifestSignatureVerifier(_key.ExportSubjectPublicKeyInfoPem(), null), db, Path.Combine(_temp, "state"), new Version(0, 9)), Package("1.2.0"), "older than"),
+            (Installer(key), Package("1.2.0", t => t.Replace("\"1.2.0\"", "\"9.9.9\"")), "signature"),
+            (Installer(null), Package("1.2.0"), "signature"),
+            (Installer(key, new Version(0, 9)), Package("1.2.0"), "older than"),
         };
         foreach (var (installer, zip, reason) in cases)
         {

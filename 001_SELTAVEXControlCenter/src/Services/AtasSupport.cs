@@ -108,13 +108,9 @@ internal sealed class AtasManifestValidator(AtasProductArtifact artifact)
 
     public void Validate(Manifest manifest, string? expectedProductId, Version launcherVersion)
     {
-        // The generic rules apply except its NT8/MT5 destination folders; ATAS destinations are checked by AtasPackageFiles.
-        if (manifest.ManifestVersion != 1) throw new ManifestValidationException($"Unsupported manifestVersion: {manifest.ManifestVersion}");
-        if (manifest.ProductId != (expectedProductId ?? artifact.ProductId)) throw new ManifestValidationException($"productId mismatch: expected '{expectedProductId ?? artifact.ProductId}', got '{manifest.ProductId}'");
-        if (!Version.TryParse(manifest.Version, out _)) throw new ManifestValidationException($"Invalid version string: '{manifest.Version}'");
-        if (manifest.Files is null || manifest.Files.Count == 0) throw new ManifestValidationException("Manifest has no files");
-        if (Version.TryParse(manifest.MinLauncherVersion, out var minVersion) && launcherVersion < minVersion)
-            throw new ManifestValidationException($"Launcher {launcherVersion} is older than the package's required minimum {minVersion}");
+        // The generic rules apply except its NT8/MT5 file rules; ATAS files are checked by AtasPackageFiles.
+        ManifestValidator.ValidateHeader(manifest, expectedProductId ?? artifact.ProductId);
+        ManifestValidator.ValidateLauncher(manifest, launcherVersion);
         if (manifest.ProductId != artifact.ProductId) throw new ManifestValidationException($"The package is not {artifact.Name}.");
         if (manifest.Type != PackageType) throw new ManifestValidationException($"Package type must be {PackageType}.");
         var compatibility = manifest.Compatibility;

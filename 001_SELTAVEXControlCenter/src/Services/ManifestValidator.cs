@@ -27,6 +27,14 @@ public sealed class ManifestValidator : IManifestValidator
     /// </summary>
     public void Validate(Manifest manifest, string? expectedProductId, Version? installedLauncherVersion)
     {
+        ValidateHeader(manifest, expectedProductId);
+        ValidateFiles(manifest);
+        ValidateLauncher(manifest, installedLauncherVersion);
+    }
+
+    /// <summary>The rules every package type shares: manifest version, product id, version string and a non-empty file list.</summary>
+    internal static void ValidateHeader(Manifest manifest, string? expectedProductId)
+    {
         if (manifest.ManifestVersion != 1)
             throw new ManifestValidationException($"Unsupported manifestVersion: {manifest.ManifestVersion}");
 
@@ -42,7 +50,10 @@ public sealed class ManifestValidator : IManifestValidator
 
         if (manifest.Files is null || manifest.Files.Count == 0)
             throw new ManifestValidationException("Manifest has no files");
+    }
 
+    private static void ValidateFiles(Manifest manifest)
+    {
         bool isMt5 = IsMt5Package(manifest.Type);
         var destinations = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var file in manifest.Files)
@@ -58,7 +69,10 @@ public sealed class ManifestValidator : IManifestValidator
             if (!destinations.Add(destinationKey))
                 throw new ManifestValidationException($"Duplicate destination in manifest: '{file.Destination}'");
         }
+    }
 
+    internal static void ValidateLauncher(Manifest manifest, Version? installedLauncherVersion)
+    {
         if (Version.TryParse(manifest.MinLauncherVersion, out var minVersion) &&
             installedLauncherVersion < minVersion)
         {
