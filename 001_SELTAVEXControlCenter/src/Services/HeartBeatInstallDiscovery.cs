@@ -64,6 +64,32 @@ internal sealed class HeartBeatInstallDiscovery
         File.Exists(Path.Combine(_installRoot, "HeartBeat.exe")) ||
         File.Exists(Path.Combine(_installRoot, "version.json"));
 
+    /// <summary>
+    /// Confirms an install of <paramref name="expectedVersion"/> under the install root from
+    /// version.json and HeartBeat.exe: the version from the receipt, else the executable's; the
+    /// executable's SHA-256, which must equal the receipt's executableSha256 when it gives one.
+    /// Throws IOException when there is no evidence or it doesn't match.
+    /// </summary>
+    internal HeartBeatInstallEvidence Discover(string expectedVersion)
+    {
+        if (!HasCanonicalInstallEvidence) throw new IOException("HeartBeat installation was not found.");
+        var versionPath = Path.Combine(_installRoot, "version.json");
+        var executablePath = Path.Combine(_installRoot, "HeartBeat.exe");
+        using var doc = JsonDocument.Parse(File.Exists(versionPath) ? File.ReadAllText(versionPath) : "{}");
+        var root = doc.RootElement;
+        var hasExecutable = File.Exists(executablePath);
+        var version = ReadString(root, "version") ?? (hasExecutable ? _fileVersionReader(executablePath) : "");
+        if (!TryParseComparableVersion(version, out var installed) || !TryParseComparableVersion(expectedVersion, out var expected) ||
+            !VersionsEquivalent(installed, expected))
+            throw new IOException("HeartBeat installer did not confirm the requested version.");
+        var recorded = ReadString(root, "executableSha256");
+        var sha256 = hasExecutable ? _sha256Reader(executablePath) : recorded;
+        if (!IsSha256(sha256) || recorded is not null && !string.Equals(recorded, sha256, StringComparison.OrdinalIgnoreCase))
+            throw new IOException("HeartBeat executable failed its checksum check.");
+        return new HeartBeatInstallEvidence(NormalizeVersion(installed), ReadInstalledAt(root, executablePath), _installRoot, sha256!,
+            ResolveTrackedFiles(versionPath, executablePath));
+    }
+
     private IReadOnlyList<string> ResolveTrackedFiles(string versionPath, string executablePath)
     {
         // Any candidate that does not exist at call time is dropped rather than causing a failure,
