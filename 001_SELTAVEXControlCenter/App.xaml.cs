@@ -1,7 +1,8 @@
 /*
  * The start: writes the log the install log reads, builds the services once over an API client
  * whose base address is a setting, shows the sign-in screen when no tokens are stored and the main
- * window after sign-in or with a stored session.
+ * window after sign-in or with a stored session, with the GEX feed credential refresher and the
+ * GEX service licence cache alongside it.
  */
 using System.Windows;
 using SELTAVEX.ControlCenter.Services;
@@ -16,6 +17,7 @@ public partial class App : Application
 {
     private IAuthService _auth = null!;
     private IApiClient _api = null!;
+    private HttpClient _http = null!;
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -25,7 +27,8 @@ public partial class App : Application
                 rollingInterval: RollingInterval.Day, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff} [{Level:u3}] {Message:lj}{NewLine}{Exception}")
             .CreateLogger();
         var tokens = new DpapiTokenStorage();
-        _api = new ApiClient(new HttpClient(new AuthenticatedHttpHandler(tokens, () => _api)) { BaseAddress = ApiBase() });
+        _http = new HttpClient(new AuthenticatedHttpHandler(tokens, () => _api)) { BaseAddress = ApiBase() };
+        _api = new ApiClient(_http);
         _auth = new AuthService(_api, tokens);
         if (_auth.Current is null) ShowLogin(); else ShowMain();
     }
@@ -46,8 +49,12 @@ public partial class App : Application
     private void ShowMain()
     {
         var main = new MainWindow(_api, _auth);
-        main.SignedOut += (_, _) => { ShowLogin(); main.Close(); };
-        main.Closed += (_, _) => { if (_auth.Current is not null) Shutdown(); };
+        // The GEX feed credential follows the signed-in account over the API's own client.
+        var feed = new GexFeedCredentialRefresher(_http, () => _auth.Current?.Email, new MachineFingerprint().Compute());
+        feed.Start();
+        GexServiceLicenseCache.PublishCurrent();
+        main.SignedOut += (_, _) => { feed.Dispose(); GexServiceLicenseCache.Clear(); ShowLogin(); main.Close(); };
+        main.Closed += (_, _) => { feed.Dispose(); if (_auth.Current is not null) Shutdown(); };
         MainWindow = main;
         main.Show();
     }

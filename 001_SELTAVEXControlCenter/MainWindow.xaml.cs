@@ -3,6 +3,7 @@
  * platform gallery is the dashboard; the NinjaTrader and MetaTrader libraries, VPS, connections,
  * Discord access, settings and install log are view models shown through their data templates;
  * the ATAS X and TradingView pages are built here from the ATAS catalog and the TradingView calls.
+ * On opening it removes products whose entitlement ended and installs or updates the bridge.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -22,6 +23,9 @@ public partial class MainWindow : Window
     private readonly LocalDb _db = new();
     private readonly ChecksumService _checksum = new();
     private readonly BrowserLauncher _browser = new();
+    private readonly Nt8Detector _nt8 = new();
+    private readonly BackupService _backup = new();
+    private readonly PackageInstaller _packages;
     private readonly LicenseRefresher _license;
     private readonly RsaManifestSignatureVerifier _signatures;
 
@@ -34,7 +38,20 @@ public partial class MainWindow : Window
         // The vendor's manifest public key ships beside the exe; without it every signature is refused.
         var key = Path.Combine(AppContext.BaseDirectory, "manifest-key.pem");
         _signatures = new RsaManifestSignatureVerifier(File.Exists(key) ? File.ReadAllText(key) : null, null);
+        _packages = new PackageInstaller(_db, _nt8, new Mt5Detector(), _checksum, new ManifestValidator(), _backup);
         Navigate("dashboard");
+        _ = ReconcileInstallsAsync();
+    }
+
+    /// <summary>Removes what lost its entitlement, then installs or updates the bridge; both log their own outcomes.</summary>
+    private async Task ReconcileInstallsAsync()
+    {
+        try
+        {
+            await new AutoUninstaller(_api, _db, _nt8, _backup).RunAsync();
+            await new BridgeAutoInstaller(_api, _packages, _db, _nt8).EnsureInstalledAsync();
+        }
+        catch (Exception ex) { Serilog.Log.Warning(ex, "Start-up install reconciliation failed"); }
     }
 
     public event EventHandler? SignedOut;
@@ -47,12 +64,9 @@ public partial class MainWindow : Window
         switch (page)
         {
             case "ninjatrader" or "mt5":
-                var nt8 = new Nt8Detector();
-                var backup = new BackupService();
-                var tools = new ToolsViewModel(_api,
-                    new PackageInstaller(_db, nt8, new Mt5Detector(), _checksum, new ManifestValidator(), backup),
-                    _db, new InstallStateVerifier(_db), new ProductUninstaller(_db, nt8, backup),
-                    new WindowsUtilityInstaller(_db, _checksum), _license, nt8, _browser, mt5Library: page == "mt5");
+                var tools = new ToolsViewModel(_api, _packages,
+                    _db, new InstallStateVerifier(_db), new ProductUninstaller(_db, _nt8, _backup),
+                    new WindowsUtilityInstaller(_db, _checksum), _license, _nt8, _browser, mt5Library: page == "mt5");
                 tools.BackRequested += back;
                 tools.ManageMachinesRequested += async (_, _) => await ShowMachinesAsync();
                 tools.InstallProgressRequested += ShowProgress;

@@ -4,7 +4,8 @@
  * where the real API can't be had. It keeps accounts, products, machines, Discord, Telegram and
  * TradingView state and support tickets in memory, loaded from data/stub-data.json, and builds each
  * product's package zip at start from the files under packages/, serving it with its real SHA-256.
- * The licence endpoint stands in for a licence server and always refuses.
+ * The licence endpoint stands in for a licence server and always refuses. GEX feed sessions are
+ * issued to accounts with an active membership.
  * Start: dotnet run --project stubs/SELTAVEX.StubApi -- --urls http://127.0.0.1:5080
  * Options: --TokenLifetimeSeconds N (access tokens, default 900), --LinkLifetimeSeconds N (sign-in links, default 600).
  * A magic link is "clicked" by opening the confirm URL it logs; Whop sign-in by opening its authorization URL.
@@ -146,7 +147,8 @@ public static class StubApi
                 var a = Me(c);
                 return Results.Json(new MeResponse(a.Email, a.Role,
                     new SubscriptionDto(a.Entitlements.Count > 0 ? "active" : "none", null, null),
-                    a.Entitlements.Select(id => new EntitlementDto(id, true, "Active", "subscription")).ToList(), true,
+                    a.Entitlements.Select(id => new EntitlementDto(id, true, "Active", "subscription"))
+                        .Concat(a.EndedEntitlements.Select(id => new EntitlementDto(id, false, "Expired", "subscription"))).ToList(), true,
                     a.Entitlements.Contains("seltavex-core")));
             }
         });
@@ -249,6 +251,17 @@ public static class StubApi
         });
         // A licence server is not rebuilt here: every licence request is refused.
         app.MapGet("/api/v1/license/", () => Error(403, "Licence server stand-in: no licence is issued."));
+
+        // A GEX feed session for the signed-in account's machine: a fresh token on every call.
+        app.MapPost("/api/v1/gex/session", (GexFeedSessionRequest r, HttpContext c) =>
+        {
+            lock (s)
+            {
+                if (Me(c).Entitlements.Count == 0) return Error(403, "No active membership includes the GEX feed.");
+                var token = "gex1_" + Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
+                return Results.Json(new GexFeedSessionResponse(token, DateTimeOffset.UtcNow.AddHours(1), 5));
+            }
+        });
 
         // --- Discord, Telegram, TradingView -----------------------------------------------------
         app.MapGet("/api/v1/me/discord-access", (HttpContext c) => { lock (s) return Results.Json(s.DiscordAccess(Me(c), Base(c))); });
@@ -378,6 +391,8 @@ public sealed class Account
     public string Role { get; set; } = "customer";
     public bool Whop { get; set; }
     public List<string> Entitlements { get; set; } = [];
+    /// <summary>Products whose entitlement has ended: listed in /me with no access.</summary>
+    public List<string> EndedEntitlements { get; set; } = [];
     internal List<MachineDto> Machines { get; } = [];
     internal List<SecondMachineRequestDto> SecondMachineRequests { get; } = [];
     internal HashSet<string> BetaRequests { get; } = [];

@@ -18,6 +18,7 @@ public sealed class StubSession : IAsyncDisposable
     public string Address { get; }
     public string Temp { get; } = Directory.CreateTempSubdirectory("seltavex-tests-").FullName;
     public DpapiTokenStorage Tokens { get; }
+    public HttpClient Http { get; }
     public IApiClient Api { get; }
     public AuthService Auth { get; }
     public RecordingBrowser Browser { get; } = new();
@@ -28,7 +29,8 @@ public sealed class StubSession : IAsyncDisposable
         Address = StubApi.StubApi.Address(app);
         Tokens = new DpapiTokenStorage(Path.Combine(Temp, "auth.dat"));
         IApiClient? api = null;
-        Api = api = new ApiClient(new HttpClient(new AuthenticatedHttpHandler(Tokens, () => api!)) { BaseAddress = new Uri(Address) });
+        Http = new HttpClient(new AuthenticatedHttpHandler(Tokens, () => api!)) { BaseAddress = new Uri(Address) };
+        Api = api = new ApiClient(Http);
         Auth = new AuthService(api, Tokens, new FixedFingerprint());
     }
 
