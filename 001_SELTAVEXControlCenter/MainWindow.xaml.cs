@@ -145,11 +145,20 @@ public partial class MainWindow : Window
         IReadOnlyList<SELTAVEX.Shared.Dtos.ProductDto> products = [];
         try { products = (await _api.GetProductsAsync()).Products; }
         catch (Exception ex) { panel.Children.Add(Text("Membership information unavailable: " + ex.Message, "SeltavexTextMeta")); }
+        // Releases come only from a catalog whose signature the manifest key proves.
+        IReadOnlyList<AtasBetaRelease> releases = [];
+        try
+        {
+            var (catalog, text) = await _api.GetAtasCatalogAsync();
+            if (_signatures.Verify(text, catalog.Signature)) releases = catalog.Products;
+            else panel.Children.Add(Text("The ATAS catalog signature was refused, so no release can be installed.", "SeltavexTextMeta"));
+        }
+        catch (Exception ex) { panel.Children.Add(Text("ATAS catalog unavailable: " + ex.Message, "SeltavexTextMeta")); }
         foreach (var artifact in AtasProductArtifacts.All)
         {
             var installed = _db.GetInstall(artifact.InstallationKey);
             var product = products.FirstOrDefault(p => p.Id == artifact.ProductId);
-            var card = new AtasProductCard(artifact, null, installed?.Version, _db.GetInstalledFiles(artifact.InstallationKey).All(File.Exists),
+            var card = new AtasProductCard(artifact, releases.FirstOrDefault(r => r.ProductId == artifact.ProductId), installed?.Version, _db.GetInstalledFiles(artifact.InstallationKey).All(File.Exists),
                 product?.AccessAllowed == true, detection.IsCompatible, typeof(App).Assembly.GetName().Version, licenseStatus: product?.LicenseStatus);
             var content = new StackPanel();
             content.Children.Add(Text(card.TypeLabel, "SeltavexTextLabel"));

@@ -5,18 +5,22 @@
  * TradingView state and support tickets in memory, loaded from data/stub-data.json, and builds each
  * product's package zip at start from the files under packages/, serving it with its real SHA-256.
  * The licence endpoint stands in for a licence server and always refuses. GEX feed sessions are
- * issued to accounts with an active membership.
+ * issued to accounts with an active membership. It serves the ATAS X catalog and ATAS packages,
+ * whose indicator DLL is built at start; manifests and catalog are signed with its own keys/ pair.
  * Start: dotnet run --project stubs/SELTAVEX.StubApi -- --urls http://127.0.0.1:5080
  * Options: --TokenLifetimeSeconds N (access tokens, default 900), --LinkLifetimeSeconds N (sign-in links, default 600).
  * A magic link is "clicked" by opening the confirm URL it logs; Whop sign-in by opening its authorization URL.
  */
 using System.IO.Compression;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
+using SELTAVEX.Shared;
 using SELTAVEX.Shared.Dtos;
 
 namespace SELTAVEX.StubApi;
@@ -195,6 +199,7 @@ public static class StubApi
                 return allowed ? Results.File(p.Zip, "application/zip", id + ".zip") : Error(403, "Download not allowed.");
             }
         });
+        app.MapGet("/api/v1/atas/catalog", () => Results.Text(s.AtasCatalog, "application/json"));
         app.MapPost("/api/v1/installations/report", (InstallationReportRequest r, HttpContext c) =>
         {
             lock (s) { var id = Guid.NewGuid(); Me(c).Installations.Add((id, r)); return Results.Json(new InstallationReportResponse(id)); }
@@ -448,6 +453,9 @@ internal sealed class StubState
     public readonly List<AnnouncementDto> Announcements;
     public readonly FundingPromoDto? FundingPromo;
     public readonly LauncherInfo Launcher;
+    /// <summary>The signed ATAS X catalog text, listing each product whose package has a compatibility block.</summary>
+    public readonly string AtasCatalog;
+    private readonly RSA _key = RSA.Create();
     public readonly Dictionary<string, (string Email, DateTime ExpiresAt)> AccessTokens = [];
     public readonly Dictionary<string, string> RefreshTokens = [];
     public readonly Dictionary<string, (string ProductId, DateTime ExpiresAt)> DownloadSignatures = [];
@@ -468,16 +476,40 @@ internal sealed class StubState
             (string)n["severity"]!, null, null, null, null, "all", true, false, DateTime.UtcNow)).ToList();
         FundingPromo = data["fundingPromo"].Deserialize<FundingPromoDto?>(Json);
         Launcher = data["launcher"].Deserialize<LauncherInfo>(Json)!;
+        _key.ImportFromPem(File.ReadAllText(Path.Combine(root, "keys", "stub-manifest-key.pem")));
+        var releases = new List<AtasCatalogProduct>();
         foreach (var node in data["products"]!.AsArray())
         {
             var dto = node.Deserialize<ProductDto>(Json)! with { LatestVersion = (string?)node!["package"]?["version"] ?? "-" };
             byte[]? zip = node["package"] is { } package ? BuildZip(Path.Combine(root, "packages", dto.Id), dto, package) : null;
-            Products.Add(new StubProduct(dto, node["userGuide"]?.DeepClone(), zip, zip is null ? null : Convert.ToHexString(SHA256.HashData(zip)).ToLowerInvariant(), (string?)node["package"]?["version"]));
+            var sha = zip is null ? null : Convert.ToHexString(SHA256.HashData(zip)).ToLowerInvariant();
+            Products.Add(new StubProduct(dto, node["userGuide"]?.DeepClone(), zip, sha, (string?)node["package"]?["version"]));
+            if (node["package"]?["compatibility"] is { } c)
+                releases.Add(new AtasCatalogProduct(dto.Id, dto.Name, (string)c["assemblyName"]!, (string)c["indicatorType"]!, (string)c["assemblyName"]! + ".dll",
+                    (string)node["package"]!["version"]!, (string)c["tfm"]!, (string)node["package"]!["minLauncherVersion"]!, sha!, zip!.Length));
         }
+        AtasCatalog = Sign(JsonSerializer.SerializeToNode(new AtasCatalogResponse(1, "beta", "atas-x", releases, ""))!.AsObject());
     }
 
-    /// <summary>Zips the product's files with a manifest.json that carries each file's real size and SHA-256.</summary>
-    private static byte[] BuildZip(string folder, ProductDto dto, JsonNode package)
+    /// <summary>Sets the document's signature: RSA SHA-256 PKCS#1 over its canonical bytes without it, as the app checks.</summary>
+    private string Sign(JsonObject document)
+    {
+        document["signature"] = Convert.ToBase64String(_key.SignData(CanonicalJson.BytesWithoutSignature(document.ToJsonString()), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+        return document.ToJsonString();
+    }
+
+    /// <summary>An assembly that defines only the indicator type, standing in for a built ATAS indicator.</summary>
+    private static byte[] IndicatorAssembly(string assemblyName, string indicatorType)
+    {
+        var assembly = new PersistedAssemblyBuilder(new AssemblyName(assemblyName), typeof(object).Assembly);
+        assembly.DefineDynamicModule(assemblyName).DefineType(indicatorType, TypeAttributes.Public).CreateType();
+        using var dll = new MemoryStream();
+        assembly.Save(dll);
+        return dll.ToArray();
+    }
+
+    /// <summary>Zips the product's files with a signed manifest.json that carries each file's real size and SHA-256.</summary>
+    private byte[] BuildZip(string folder, ProductDto dto, JsonNode package)
     {
         using var buffer = new MemoryStream();
         using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, true))
@@ -486,7 +518,8 @@ internal sealed class StubState
             foreach (var file in package["files"]!.AsArray())
             {
                 var source = (string)file!["source"]!;
-                var bytes = File.ReadAllBytes(Path.Combine(folder, source));
+                var bytes = package["compatibility"] is { } c && source == (string)c["assemblyName"]! + ".dll"
+                    ? IndicatorAssembly((string)c["assemblyName"]!, (string)c["indicatorType"]!) : File.ReadAllBytes(Path.Combine(folder, source));
                 using (var entry = zip.CreateEntry(source).Open()) entry.Write(bytes);
                 files.Add(new JsonObject
                 {
@@ -497,10 +530,11 @@ internal sealed class StubState
             var manifest = new JsonObject
             {
                 ["manifestVersion"] = 1, ["productId"] = dto.Id, ["productName"] = dto.Name, ["version"] = (string)package["version"]!,
-                ["type"] = dto.Type, ["files"] = files
+                ["type"] = dto.Type, ["minLauncherVersion"] = package["minLauncherVersion"]?.DeepClone(), ["files"] = files,
+                ["compatibility"] = package["compatibility"]?.DeepClone()
             };
             using var writer = new StreamWriter(zip.CreateEntry("manifest.json").Open());
-            writer.Write(manifest.ToJsonString());
+            writer.Write(Sign(manifest));
         }
         return buffer.ToArray();
     }

@@ -56,6 +56,45 @@ public sealed class AtasTests : IDisposable
         return zip;
     }
 
+    /// <summary>The ATAS page's join: the catalog counts only when the manifest key proves its signature, and its entry is the card's release.</summary>
+    private static async Task<AtasProductCard> CatalogCard(StubSession session, string publicKeyPem, AtasDetector detector)
+    {
+        var product = (await session.Api.GetProductsAsync()).Products.First(p => p.Id == AtasProductArtifacts.Beacon.ProductId);
+        var (catalog, text) = await session.Api.GetAtasCatalogAsync();
+        var release = new RsaManifestSignatureVerifier(publicKeyPem, null).Verify(text, catalog.Signature) ? catalog.Products.FirstOrDefault(r => r.ProductId == product.Id) : null;
+        return new AtasProductCard(AtasProductArtifacts.Beacon, release, null, true, product.AccessAllowed, detector.Detect().IsCompatible, typeof(AtasPackageInstaller).Assembly.GetName().Version);
+    }
+
+    [Fact]
+    public async Task Catalog_signed_with_the_manifest_key_gives_the_card_a_release_whose_package_installs()
+    {
+        await using var session = await StubSession.SignedInAsync();
+        var detector = Detector();
+        var key = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "keys", "stub-manifest-key.pub.pem"));
+        var card = await CatalogCard(session, key, detector);
+        Assert.True(card.CanAct);
+        Assert.Equal("INSTALL", card.ActionLabel);
+
+        var zip = Path.Combine(_temp, "seltavex-core.zip");
+        await session.Api.DownloadPackageAsync(card.Id, zip);
+        using var db = new LocalDb(Path.Combine(_temp, "launcher.db"));
+        var result = await new AtasPackageInstaller(detector, new ChecksumService(), new RsaManifestSignatureVerifier(key, null), db, Path.Combine(_temp, "state"),
+            productId: card.Id, expectedRelease: card.Release).InstallAsync(zip, card.Id);
+        Assert.True(result.Success, result.Message);
+        Assert.True(File.Exists(Path.Combine(_temp, "ATAS", "Indicators", _artifact.DllFileName)));
+        Assert.Equal(card.Release!.Version, db.GetInstall(_artifact.InstallationKey)?.Version);
+    }
+
+    [Fact]
+    public async Task Catalog_under_another_key_is_refused_and_the_card_has_no_release()
+    {
+        await using var session = await StubSession.SignedInAsync();
+        var card = await CatalogCard(session, _key.ExportSubjectPublicKeyInfoPem(), Detector());
+        Assert.Null(card.Release);
+        Assert.False(card.CanAct);
+        Assert.Equal("UNAVAILABLE", card.ActionLabel);
+    }
+
     [Fact]
     public async Task Signed_package_installs_verifies_and_uninstalls_from_the_indicators_folder()
     {

@@ -291,6 +291,14 @@ public sealed class ApiClient : IApiClient
         return (await resp.Content.ReadFromJsonAsync<ProductListResponse>(ct))!;
     }
 
+    public async Task<(AtasCatalogResponse Catalog, string Text)> GetAtasCatalogAsync(CancellationToken ct = default)
+    {
+        var resp = await _http.GetAsync("/api/v1/atas/catalog", ct);
+        await EnsureOkAsync(resp, ct);
+        var text = await resp.Content.ReadAsStringAsync(ct);
+        return (JsonSerializer.Deserialize<AtasCatalogResponse>(text)!, text);
+    }
+
     public async Task RequestBetaAccessAsync(string productId, CancellationToken ct = default)
     {
         var resp = await _http.PostAsJsonAsync(

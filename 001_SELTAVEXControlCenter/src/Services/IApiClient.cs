@@ -52,6 +52,8 @@ public interface IApiClient
     /// use a named argument.
     /// </summary>
     Task DownloadPackageAsync(string productId, string destinationPath, CancellationToken ct = default, string? packageType = null);
+    /// <summary>The signed ATAS X catalog, with its exact text for the signature check.</summary>
+    Task<(AtasCatalogResponse Catalog, string Text)> GetAtasCatalogAsync(CancellationToken ct = default);
     /// <summary>
     /// This is a plain, non-async body, so the exception is thrown at the moment of the call,
     /// before any await, rather than arriving in a faulted task.
