@@ -7,7 +7,8 @@ namespace SELTAVEX.ControlCenter.Tests;
 /// <summary>The NT8 and MT5 libraries, joined as MainWindow joins them, over temp platform folders.</summary>
 public class LibraryTests
 {
-    private static ToolsViewModel Library(StubSession stub, LocalDb db, bool mt5, ILicenseRefresher? license = null)
+    private static ToolsViewModel Library(StubSession stub, LocalDb db, bool mt5, ILicenseRefresher? license = null,
+        Func<string, Task<int>>? runInstaller = null)
     {
         var documents = Path.Combine(stub.Temp, "NinjaTrader 8");
         Directory.CreateDirectory(Path.Combine(documents, "bin", "Custom"));
@@ -19,7 +20,7 @@ public class LibraryTests
         return new ToolsViewModel(stub.Api,
             new PackageInstaller(db, nt8, new Mt5Detector(() => [terminal], () => null, () => false), checksum, new ManifestValidator(), backup),
             db, new InstallStateVerifier(db), new ProductUninstaller(db, nt8, backup),
-            new WindowsUtilityInstaller(db, checksum), license, nt8, stub.Browser, mt5Library: mt5);
+            new WindowsUtilityInstaller(db, checksum, runInstaller), license, nt8, stub.Browser, mt5Library: mt5);
     }
 
     private static async Task<ToolsViewModel> LoadedLibrary(StubSession stub, LocalDb db, bool mt5, ILicenseRefresher? license = null)
@@ -74,6 +75,25 @@ public class LibraryTests
     }
 
     [Fact]
+    public async Task Installer_that_throws_fails_the_install_and_completes_its_progress()
+    {
+        await using var stub = await StubSession.SignedInAsync();
+        using var db = new LocalDb(Path.Combine(stub.Temp, "launcher.db"));
+        var tools = Library(stub, db, mt5: false, runInstaller: _ => throw new System.ComponentModel.Win32Exception("The installer is not a valid application."));
+        await StubSession.WaitUntil(() => !tools.IsBusy);
+        tools.SetFilterCommand.Execute("Utilities");
+        InstallProgressViewModel? progress = null;
+        tools.InstallProgressRequested += p => progress = p;
+
+        await tools.RunProductActionCommand.ExecuteAsync(tools.Products.Single(p => p.Id == "seltavex-heartbeat"));
+
+        Assert.Equal("Installation failed: The installer is not a valid application.", tools.StatusMessage);
+        Assert.True(progress!.IsDone);
+        Assert.False(progress.IsSuccess);
+        Assert.Null(db.GetInstall("seltavex-heartbeat"));
+    }
+
+    [Fact]
     public async Task Beta_product_is_requested_and_shows_as_pending()
     {
         await using var stub = await StubSession.SignedInAsync();
@@ -99,6 +119,7 @@ public class LibraryTests
 
         await tools.OpenUserGuideCommand.ExecuteAsync(tools.Products.Single(p => p.Id == "seltavex-orderflow"));
         Assert.Equal("Order Flow guide", shown!.Title);
+        Assert.Equal(new[] { true, false }, shown.Sections!.Select(s => s.HasText));
 
         shown = null;
         await tools.OpenUserGuideCommand.ExecuteAsync(tools.Products.Single(p => p.Id == "seltavex-beta-scanner"));

@@ -60,7 +60,7 @@ public sealed record UserGuideSection(
 {
     public bool HasImages => Images.Count > 0;
 
-    public bool HasText => !string.IsNullOrWhiteSpace(Body) || Bullets.Count > 0;
+    public bool HasText => !string.IsNullOrWhiteSpace(Body) || Bullets?.Count > 0;
 }
 
 public sealed record UserGuideImage(string? Source, string? AltText, string? Caption)

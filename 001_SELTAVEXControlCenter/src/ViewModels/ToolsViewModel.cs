@@ -464,15 +464,26 @@ public partial class ToolsViewModel : ObservableObject
             progressVm.SetPhase(isUpdate ? $"Updating {product.Name}..." : $"Installing {product.Name}...");
 
             InstallResult result;
-            // The Windows utility installer gets first claim on the product; every other product
-            // goes to the package installer with platform-only artifacts turned off.
-            if (_windowsUtilityInstaller.CanHandle(product))
+            try
             {
-                result = await _windowsUtilityInstaller.InstallAsync(tempPackage, product);
+                // The Windows utility installer gets first claim on the product; every other product
+                // goes to the package installer with platform-only artifacts turned off.
+                if (_windowsUtilityInstaller.CanHandle(product))
+                {
+                    result = await _windowsUtilityInstaller.InstallAsync(tempPackage, product);
+                }
+                else
+                {
+                    result = await _installer.InstallAsync(tempPackage, product.Id, applyPlatformOnlyArtifacts: false);
+                }
             }
-            else
+            catch (Exception ex)
             {
-                result = await _installer.InstallAsync(tempPackage, product.Id, applyPlatformOnlyArtifacts: false);
+                // An installer that throws fails like a download does: the dialog completes and
+                // the reload below is skipped.
+                StatusMessage = $"Installation failed: {ex.Message}";
+                progressVm.Complete(success: false, status: StatusMessage, restartRequired: false);
+                return;
             }
             try
             {
@@ -507,7 +518,7 @@ public partial class ToolsViewModel : ObservableObject
         }
 
         // Reached after any installer result, success or failure, so the card shows the newly
-        // verified install state. Not reached after a download failure or a thrown exception.
+        // verified install state. Not reached after a download failure or an installer that throws.
         await LoadAsync();
     }
 
