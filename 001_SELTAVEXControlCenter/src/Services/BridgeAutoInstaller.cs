@@ -107,15 +107,14 @@ public sealed class BridgeAutoInstaller : IBridgeAutoInstaller
     }
 
     /// <summary>
-    /// Version.TryParse first, with an ordinal string fallback for anything that
-    /// won't parse.
+    /// Version.TryParse of the numbers before any "-" or "+" suffix first, with an ordinal string
+    /// fallback for anything that won't parse or whose numbers are equal.
     /// </summary>
     private static bool IsNewer(string latest, string installed)
     {
-        // Both strings must parse for a numeric comparison; otherwise ordinal comparison applies,
-        // where e.g. "1.10-beta" against "1.9" compares '1' with '9' at the third character and
-        // reports not newer.
-        if (Version.TryParse(latest, out var l) && Version.TryParse(installed, out var i))
+        // Both number parts must parse and differ for a numeric comparison, so "1.10-beta" is newer
+        // than "1.9"; otherwise ordinal comparison applies, e.g. "1.2.0-beta.2" after "1.2.0-beta.1".
+        if (Version.TryParse(latest.Split('-', '+')[0], out var l) && Version.TryParse(installed.Split('-', '+')[0], out var i) && l != i)
             return l.CompareTo(i) > 0;
         return string.CompareOrdinal(latest, installed) > 0;
     }

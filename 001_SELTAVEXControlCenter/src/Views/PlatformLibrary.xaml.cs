@@ -149,10 +149,11 @@ public partial class PlatformLibrary : UserControl
                 // Each card is already added before this await, so it shows "Checking membership…"
                 // until the request returns. Entitlements are requested once per product.
                 var entitlements = await api.GetProductsAsync();
-                // During the await the user may press Back, pick another platform or unload the
-                // control. In that case break skips the remaining products, so results for a view
-                // that is no longer shown are not written.
-                if (!IsLoaded || selected != p) break;
+                // During the await the user may press Back, pick another platform, reopen this one
+                // (which clears this card from Products) or unload the control. In that case break
+                // skips the remaining products, so results for a view that is no longer shown are
+                // not written.
+                if (!IsLoaded || selected != p || card.Parent != Products) break;
                 // For mt5, any entitlement whose type is an MT5 package sends the user to the mt5
                 // page instead of finishing the cards.
                 if (p.Mode == "mt5" && entitlements.Products.Any(item => ManifestValidator.IsMt5Package(item.Type)))
