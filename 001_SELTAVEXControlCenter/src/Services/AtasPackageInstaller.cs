@@ -92,7 +92,7 @@ public sealed class AtasPackageInstaller : IAtasPackageInstaller, IPackageInstal
         Manifest? manifest = null;
         AtasSoundTransaction? sound = null;
         Manifest? previousManifest = null;
-        string? backup = null;
+        string? pending = null;
         string? previousBackup = null;
         string? previousManifestText = null;
         InstalledRecord? previousRecord = null;
@@ -125,14 +125,13 @@ public sealed class AtasPackageInstaller : IAtasPackageInstaller, IPackageInstal
                 // re-serialised form, so any byte change fails.
                 if (!_signatures.Verify(manifestText, manifest.Signature))
                     throw new InvalidDataException("Manifest signature failed verification.");
-                var expectedRelease = _expectedRelease;
                 // Every field must match, and the whole zip is re-hashed from disk, so a validly
                 // signed but different release is still refused.
-                if (expectedRelease is not null && (expectedRelease.ProductId != manifest.ProductId ||
-                    expectedRelease.Version != manifest.Version || expectedRelease.MinLauncherVersion != manifest.MinLauncherVersion ||
-                    expectedRelease.TargetFramework != manifest.Compatibility.Tfm ||
-                    new FileInfo(zipPath).Length != expectedRelease.PackageSize ||
-                    !HashEquals(zipPath, expectedRelease.PackageSha256)))
+                if (_expectedRelease is not null && (_expectedRelease.ProductId != manifest.ProductId ||
+                    _expectedRelease.Version != manifest.Version || _expectedRelease.MinLauncherVersion != manifest.MinLauncherVersion ||
+                    _expectedRelease.TargetFramework != manifest.Compatibility.Tfm ||
+                    new FileInfo(zipPath).Length != _expectedRelease.PackageSize ||
+                    !HashEquals(zipPath, _expectedRelease.PackageSha256)))
                     throw new InvalidDataException("The signed package does not match the selected authenticated catalog release.");
                 // Each signed file claim must name exactly one entry and no unclaimed entry may
                 // exist; for example 2 claims require exactly 3 entries.
@@ -212,12 +211,12 @@ public sealed class AtasPackageInstaller : IAtasPackageInstaller, IPackageInstal
                 Directory.CreateDirectory(paths.Indicators);
                 // The pending copy sits in the Indicators folder itself, so the final File.Move is
                 // a move within one directory.
-                backup = Path.Combine(paths.Indicators, $"{_artifact.AssemblyName}-{Guid.NewGuid():N}.pending");
-                File.Copy(extracted, backup);
+                pending = Path.Combine(paths.Indicators, $"{_artifact.AssemblyName}-{Guid.NewGuid():N}.pending");
+                File.Copy(extracted, pending);
                 // The copy is verified and inspected again, because it is the file that becomes
                 // the installed DLL.
-                VerifyBytes(backup, dllClaim);
-                AtasAssemblyInspector.Validate(backup, _artifact);
+                VerifyBytes(pending, dllClaim);
+                AtasAssemblyInspector.Validate(pending, _artifact);
                 // Duplicate and running checks repeat right before any change, since either could
                 // have changed during staging.
                 paths.RejectDuplicateIndicators();
@@ -243,12 +242,12 @@ public sealed class AtasPackageInstaller : IAtasPackageInstaller, IPackageInstal
                 else if (File.Exists(paths.Destination)) throw new IOException("A DLL appeared at the destination during staging; no replacement was made.");
                 // True when the installed DLL already has the signed hash; then no move happens,
                 // the pending copy is deleted in finally, and the message says Verified existing.
-                var replaceExisting = original is not null && string.Equals(original, dllClaim.Sha256, StringComparison.OrdinalIgnoreCase);
-                if (!replaceExisting)
+                var keepExisting = original is not null && string.Equals(original, dllClaim.Sha256, StringComparison.OrdinalIgnoreCase);
+                if (!keepExisting)
                 {
                     // Overwrite is allowed only when an original existed, so a file appearing at a
                     // fresh destination makes the move fail.
-                    File.Move(backup, paths.Destination, original is not null);
+                    File.Move(pending, paths.Destination, original is not null);
                     moved = true;
                     VerifyBytes(paths.Destination, dllClaim);
                 }
@@ -265,7 +264,7 @@ public sealed class AtasPackageInstaller : IAtasPackageInstaller, IPackageInstal
                 _db.RecordInstalledFiles(_artifact.InstallationKey, requestedDestinations);
                 _log.Information("ATAS X {Product} {Version} installed; final DLL SHA256={Sha256}", _artifact.Name, manifest.Version, dllClaim.Sha256);
                 return new InstallResult(true,
-                    $"{(replaceExisting ? "Verified existing" : "Installed")} {_artifact.Name} {manifest.Version} for ATAS X. File integrity is verified. " +
+                    $"{(keepExisting ? "Verified existing" : "Installed")} {_artifact.Name} {manifest.Version} for ATAS X. File integrity is verified. " +
                     "Open a connected ATAS chart to confirm indicator loading and license access.",
                     manifest.ProductId, manifest.Version, false);
             }
@@ -324,7 +323,7 @@ public sealed class AtasPackageInstaller : IAtasPackageInstaller, IPackageInstal
             // After a successful move the pending file no longer exists, so TryDelete finds
             // nothing; otherwise the unused copy is removed here.
             TryDelete(extracted);
-            if (backup is not null) TryDelete(backup);
+            if (pending is not null) TryDelete(pending);
         }
     }
 

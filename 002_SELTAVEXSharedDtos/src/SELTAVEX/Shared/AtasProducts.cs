@@ -36,7 +36,7 @@ public static class AtasProductArtifacts
         if(string.IsNullOrWhiteSpace(artifact.Name)||artifact.Name.Length>160||artifact.Name.Any(char.IsControl))throw new ArgumentException("Invalid ATAS product name.",nameof(artifact));
         if(artifact.AssemblyName is null||artifact.AssemblyName.Length>160||!AssemblyNameExpression.IsMatch(artifact.AssemblyName))throw new ArgumentException("Invalid ATAS assembly identity.",nameof(artifact));
         // Windows reserves device names whatever follows the first dot, so "NUL.ATAS" is refused.
-        if(AssemblyIdentifierExpression.IsMatch(artifact.AssemblyName.Split('.')[0]))throw new ArgumentException("The ATAS DLL cannot use a reserved Windows device filename.",nameof(artifact));
+        if(ReservedDeviceNameExpression.IsMatch(artifact.AssemblyName.Split('.')[0]))throw new ArgumentException("The ATAS DLL cannot use a reserved Windows device filename.",nameof(artifact));
         // The type must sit inside the assembly's namespace and need not stop there, for example
         // "VectorShiftMatrix.ATAS.VectorShiftMatrixIndicator".
         if(artifact.IndicatorType is null||artifact.IndicatorType.Length>240||!artifact.IndicatorType.StartsWith(artifact.AssemblyName+".",StringComparison.Ordinal)||!IndicatorTypeExpression.IsMatch(artifact.IndicatorType))throw new ArgumentException("Invalid ATAS indicator type.",nameof(artifact));
@@ -74,5 +74,5 @@ public static class AtasProductArtifacts
     private static readonly Regex ProductIdExpression=new(@"\A[a-z0-9]+(?:-[a-z0-9]+)*\z");
     private static readonly Regex AssemblyNameExpression=new(@"\A[A-Za-z_][A-Za-z0-9_]*(?:\.[A-Za-z_][A-Za-z0-9_]*)*\.ATAS\z");
     private static readonly Regex IndicatorTypeExpression=new(@"\A[A-Za-z_][A-Za-z0-9_]*(?:\.[A-Za-z_][A-Za-z0-9_]*)+\z");
-    private static readonly Regex AssemblyIdentifierExpression=new(@"\A(?:CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])\z",RegexOptions.IgnoreCase);
+    private static readonly Regex ReservedDeviceNameExpression=new(@"\A(?:CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])\z",RegexOptions.IgnoreCase);
 }
