@@ -7,7 +7,6 @@
  * temp file is deleted on every exit from the download stage.
  */
 using SELTAVEX.ControlCenter.Models;
-using SELTAVEX.ControlCenter.Services;
 using SELTAVEX.Shared.Dtos;
 
 namespace SELTAVEX.ControlCenter.Services;
@@ -57,8 +56,8 @@ public sealed class BridgeAutoInstaller : IBridgeAutoInstaller
     {
         // Exceptions from this call are not caught here and reach the caller, unlike those from
         // the download and install steps.
-        var me = await _api.GetProductsAsync(ct);
-        var bridge = me.Products.FirstOrDefault(p => p.Id == BridgeProductId);
+        var products = await _api.GetProductsAsync(ct);
+        var bridge = products.Products.FirstOrDefault(p => p.Id == BridgeProductId);
         // The status comparison is ordinal and case-sensitive, so "active" counts as not entitled.
         if (bridge is null || bridge.LicenseStatus != "Active") return BridgeAutoInstallOutcome.NotEntitled;
         if (string.IsNullOrEmpty(bridge.LatestVersion)) return BridgeAutoInstallOutcome.NothingToDo;

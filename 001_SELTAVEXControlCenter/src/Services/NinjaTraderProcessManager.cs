@@ -88,6 +88,6 @@ internal sealed class WindowsNinjaTraderProcessProvider : INinjaTraderProcessPro
     public IReadOnlyList<INinjaTraderProcessHandle> GetProcesses()
         => Nt8Detector.ProcessNames
             .SelectMany(System.Diagnostics.Process.GetProcessesByName)
-            .Select(process => (INinjaTraderProcessHandle)new WindowsNinjaTraderProcessHandle(process))
+            .Select(process => new WindowsNinjaTraderProcessHandle(process))
             .ToList();
 }

@@ -5,7 +5,6 @@
  * outcome to StatusMessage; on a failed result or an exception it also raises WarningRequested.
  */
 using System;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -45,8 +44,7 @@ public partial class SettingsViewModel : ObservableObject
         _auth = auth;
         // Current may be null, in which case the label falls back to "Signed in"; the email is
         // read only here and is not refreshed later.
-        var t = auth.Current;
-        AccountEmail = t?.Email ?? "Signed in";
+        AccountEmail = auth.Current?.Email ?? "Signed in";
     }
 
     /// <summary>True when there is a status message to show.</summary>

@@ -114,8 +114,7 @@ public partial class PlatformLibrary : UserControl
         string? folder = null;
         if (p.Mode == "mt5")
         {
-            var mt5Detector = new Mt5Detector();
-            var detection = mt5Detector.Detect();
+            var detection = new Mt5Detector().Detect();
             // If the detector reports the path missing, folder stays null and the heading gets an
             // empty string.
             if (detection.PathExists) folder = detection.DataPath;
