@@ -14,7 +14,7 @@ using System.Text.Json.Nodes;
 namespace SELTAVEX.ControlCenter.Services;
 
 /// <summary>
-/// Result of <see cref="SupabaseClient.StartMagicLinkAsync"/>. Tells the
+/// Result of <see cref="IAuthService.StartMagicLinkAsync"/>. Tells the
 /// caller the session id (for polling), the poll interval the edge function
 /// wants, the expiry budget, and whether the request succeeded at all.
 /// </summary>
@@ -26,7 +26,7 @@ public sealed record MagicLinkStartResult(
     string? ErrorMessage = null);
 
 /// <summary>
-/// Result of <see cref="SupabaseClient.PollMagicLinkAsync"/>. The bootstrap
+/// Result of <see cref="IAuthService.PollMagicLinkAsync(string)"/>. The bootstrap
 /// method handles the full sequence (poll → consume → setSession) and
 /// returns one of these statuses when done.
 /// </summary>
@@ -35,7 +35,7 @@ public sealed record MagicLinkPollResult(
     string? ErrorMessage = null);
 
 /// <summary>
-/// Result of <see cref="SupabaseClient.StartWhopOAuthAsync"/>. In the browser-hop
+/// Result of <see cref="IAuthService.StartWhopOAuthAsync"/>. In the browser-hop
 /// flow the same <paramref name="SessionId"/> drives both the OAuth start and
 /// the subsequent poll of mode=consume.
 /// </summary>
@@ -48,7 +48,7 @@ public sealed record WhopOAuthStartResult(
     string? ErrorMessage = null);
 
 /// <summary>
-/// Result of <see cref="SupabaseClient.PollWhopOAuthAsync"/>. Shared by every
+/// Result of <see cref="IAuthService.PollWhopOAuthAsync(string)"/>. Shared by every
 /// OAuth provider (Whop today, Google later) — they all land on the same
 /// fl_whop_oauth_states row with the same status semantics.
 /// </summary>
@@ -57,14 +57,14 @@ public sealed record WhopOAuthPollResult(
     string? ErrorMessage = null);
 
 /// <summary>
-/// Result of <see cref="SupabaseClient.SetPasswordAsync"/>.
+/// Result of <see cref="IAuthService.SetPasswordAsync"/>.
 /// </summary>
 public sealed record SetPasswordResult(
     bool Success,
     string? ErrorMessage = null);
 
 /// <summary>
-/// Result of <see cref="SupabaseClient.SendPasswordResetLinkAsync"/>.
+/// Result of <see cref="IAuthService.RequestPasswordResetAsync"/>.
 /// </summary>
 public sealed record PasswordResetLinkResult(
     bool Success,
